@@ -14,7 +14,7 @@ namespace LemonClient_CLI
         {
             string FILENAME = "data.ldb";
             int delay = 30000;
-            SmtpClient Mailserver = new SmtpClient("smtp.gmail.com");
+            SmtpClient Mailserver = new SmtpClient(Environment.GetEnvironmentVariable("SMTP_HOST") ?? "smtp.gmail.com", Convert.ToInt32(Environment.GetEnvironmentVariable("SMTP_PORT") ?? "25"));
             MailMessage NewMail = new MailMessage(); // Message doesn't matter; well just copy it.
 
             if (args.Length != 0)

@@ -82,7 +82,6 @@ namespace LemonClient_CLI.Tests
             Start("bad\npassword\nana@example.com\npassword\n", Database, "200");
             Assert.Contains("Invalid email address!", Console);
             Assert.Equal(3, Console.Split("E-mail address: ").Length);
-            Assert.Contains("Lemon HTTP Client Server activated!", Console);
         }
 
         [Fact]

@@ -69,43 +69,47 @@ namespace LemonClient_CLI
                 {
                     HttpListenerContext Request = Lemon.GetContext();
                     HttpListenerResponse Response = Request.Response;
-                    Stream Output = Response.OutputStream;
-                    bool Failed = false;
-                    byte[] Buffer;
-
-                    Console.WriteLine("{0}\n{1}\n{2}\n{3}\n", Request.Request.UserHostAddress, Request.Request.RawUrl, Request.Request.HttpMethod, Request.Request.UserHostName);
-
-                    if (File.Exists(FILENAME))
+                    try
                     {
-                        string HackerHistory = File.ReadAllText(FILENAME);
-                        if (Request.Request.RawUrl == "/Cards" && Request.Request.HttpMethod == "GET")
+                        Stream Output = Response.OutputStream;
+                        bool Failed = false;
+                        byte[] Buffer;
+
+                        Console.WriteLine("{0}\n{1}\n{2}\n{3}\n", Request.Request.UserHostAddress, Request.Request.RawUrl, Request.Request.HttpMethod, Request.Request.UserHostName);
+
+                        if (File.Exists(FILENAME))
                         {
-                            Buffer = Encoding.UTF8.GetBytes(HackerHistory);
+                            string HackerHistory = File.ReadAllText(FILENAME);
+                            if (Request.Request.RawUrl == "/Cards" && Request.Request.HttpMethod == "GET")
+                            {
+                                Buffer = Encoding.UTF8.GetBytes(HackerHistory);
+                            }
+                            else if (Request.Request.RawUrl == "/Cards" && Request.Request.HttpMethod == "PUT")
+                            {
+                                Stream Input = Request.Request.InputStream;
+                                MemoryStream Copy = new MemoryStream();
+                                Input.CopyTo(Copy);
+                                byte[] Time = Copy.ToArray();
+
+                                File.WriteAllText(FILENAME, Encoding.UTF8.GetString(Time));
+                                Buffer = Encoding.UTF8.GetBytes(File.ReadAllText(FILENAME));
+                            }
+                            else { Buffer = Encoding.UTF8.GetBytes(HackerHistory);  Failed = true; }
                         }
-                        else if (Request.Request.RawUrl == "/Cards" && Request.Request.HttpMethod == "PUT")
+                        else
                         {
-                            Stream Input = Request.Request.InputStream;
-                            MemoryStream Copy = new MemoryStream();
-                            Input.CopyTo(Copy);
-                            byte[] Time = Copy.ToArray();
-
-                            File.WriteAllText(FILENAME, Encoding.UTF8.GetString(Time));
-                            Buffer = Encoding.UTF8.GetBytes(File.ReadAllText(FILENAME));
+                            Buffer = Encoding.UTF8.GetBytes("null");
                         }
-                        else { Buffer = Encoding.UTF8.GetBytes(HackerHistory);  Failed = true; }
-                    }
-                    else
-                    {
-                        Buffer = Encoding.UTF8.GetBytes("null");
-                    }
 
-                    if (Failed == false)
-                    {
-                        Console.WriteLine(Encoding.UTF8.GetString(Buffer) + '\n');
-                    }
+                        if (Failed == false)
+                        {
+                            Console.WriteLine(Encoding.UTF8.GetString(Buffer) + '\n');
+                        }
 
-                    Output.Write(Buffer, 0, Buffer.Length);
-                    Output.Close();
+                        Output.Write(Buffer, 0, Buffer.Length);
+                        Output.Close();
+                    }
+                    catch { Response.StatusCode = 500; Response.Abort(); } // Client gone or file unreadable: fail this request, keep serving.
                 }
             });
 
@@ -131,10 +135,9 @@ namespace LemonClient_CLI
 
                     if (Time >= 86400000) // Daily card reset (1 day)
                     {
-                        new DatabaseManager(FILENAME).UpdateValue("Features", "SongTime", Now.ToString());
-
                         try
                         {
+                            new DatabaseManager(FILENAME).UpdateValue("Features", "SongTime", Now.ToString());
                             NewMail.To.Clear();
                             NewMail.To.Add(new MailAddress(new DatabaseManager(FILENAME).GetProfileEmail()));
                             NewMail.Subject = "Já está na hora do Memóriado de hoje, " + new DatabaseManager(FILENAME).GetCurrentProfile() + '!';

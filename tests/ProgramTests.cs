@@ -74,6 +74,14 @@ namespace LemonClient_CLI.Tests
             Thread.Sleep(1000); // A numeric SongTime of today is read as such: the checks leave the file untouched.
             Assert.Equal(Cards, File.ReadAllText(Database));
             Assert.Equal(0, Smtp.ReceivedEmailCount);
+
+            using (new FileStream(Database, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) // A locked file fails this request and the checks, not the program.
+            {
+                await Assert.ThrowsAsync<HttpRequestException>(() => Client.GetStringAsync("Cards"));
+                Thread.Sleep(1000);
+            }
+            Assert.Equal(Cards, Get());
+            Assert.Equal(0, Smtp.ReceivedEmailCount);
         }
 
         [Fact]

@@ -79,10 +79,10 @@ namespace LemonClient_CLI
 
                         if (File.Exists(FILENAME))
                         {
-                            string HackerHistory = File.ReadAllText(FILENAME);
+                            string Database = File.ReadAllText(FILENAME);
                             if (Request.Request.RawUrl == "/Cards" && Request.Request.HttpMethod == "GET")
                             {
-                                Buffer = Encoding.UTF8.GetBytes(HackerHistory);
+                                Buffer = Encoding.UTF8.GetBytes(Database);
                             }
                             else if (Request.Request.RawUrl == "/Cards" && Request.Request.HttpMethod == "PUT")
                             {
@@ -94,7 +94,7 @@ namespace LemonClient_CLI
                                 File.WriteAllText(FILENAME, Encoding.UTF8.GetString(Time));
                                 Buffer = Encoding.UTF8.GetBytes(File.ReadAllText(FILENAME));
                             }
-                            else { Buffer = Encoding.UTF8.GetBytes(HackerHistory);  Failed = true; }
+                            else { Buffer = Encoding.UTF8.GetBytes(Database);  Failed = true; }
                         }
                         else
                         {

@@ -89,9 +89,9 @@ namespace LemonClient_CLI
                                 Stream Input = Request.Request.InputStream;
                                 MemoryStream Copy = new MemoryStream();
                                 Input.CopyTo(Copy);
-                                byte[] Time = Copy.ToArray();
+                                byte[] Body = Copy.ToArray();
 
-                                File.WriteAllText(FILENAME, Encoding.UTF8.GetString(Time));
+                                File.WriteAllText(FILENAME, Encoding.UTF8.GetString(Body));
                                 Buffer = Encoding.UTF8.GetBytes(File.ReadAllText(FILENAME));
                             }
                             else { Buffer = Encoding.UTF8.GetBytes(Database);  Failed = true; }

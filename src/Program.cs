@@ -122,11 +122,11 @@ namespace LemonClient_CLI
                 {
                     try
                     {
-                        string Path = new DatabaseManager(FILENAME).GetStringValue("Features", "SongTime");
-                        if (Path == "")
+                        string SongTime = new DatabaseManager(FILENAME).GetStringValue("Features", "SongTime");
+                        if (SongTime == "")
                             Console.WriteLine("Database does not exist!");
 
-                        Time -= Convert.ToInt64(Path);
+                        Time -= Convert.ToInt64(SongTime);
                     }
                     catch
                     {

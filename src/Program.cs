@@ -67,26 +67,26 @@ namespace LemonClient_CLI
 
                 while (true)
                 {
-                    HttpListenerContext Request = Lemon.GetContext();
-                    HttpListenerResponse Response = Request.Response;
+                    HttpListenerContext Context = Lemon.GetContext();
+                    HttpListenerResponse Response = Context.Response;
                     try
                     {
                         Stream Output = Response.OutputStream;
                         bool Failed = false;
                         byte[] Buffer;
 
-                        Console.WriteLine("{0}\n{1}\n{2}\n{3}\n", Request.Request.UserHostAddress, Request.Request.RawUrl, Request.Request.HttpMethod, Request.Request.UserHostName);
+                        Console.WriteLine("{0}\n{1}\n{2}\n{3}\n", Context.Request.UserHostAddress, Context.Request.RawUrl, Context.Request.HttpMethod, Context.Request.UserHostName);
 
                         if (File.Exists(FILENAME))
                         {
                             string Database = File.ReadAllText(FILENAME);
-                            if (Request.Request.RawUrl == "/Cards" && Request.Request.HttpMethod == "GET")
+                            if (Context.Request.RawUrl == "/Cards" && Context.Request.HttpMethod == "GET")
                             {
                                 Buffer = Encoding.UTF8.GetBytes(Database);
                             }
-                            else if (Request.Request.RawUrl == "/Cards" && Request.Request.HttpMethod == "PUT")
+                            else if (Context.Request.RawUrl == "/Cards" && Context.Request.HttpMethod == "PUT")
                             {
-                                Stream Input = Request.Request.InputStream;
+                                Stream Input = Context.Request.InputStream;
                                 MemoryStream Copy = new MemoryStream();
                                 Input.CopyTo(Copy);
                                 byte[] Body = Copy.ToArray();
